@@ -159,8 +159,7 @@ public class LauncherTests
             Button(form, "permanent").PerformClick();
             Assert.Equal(new[] { "Einrichtung prüfen" }, seen);
             Assert.Equal("Einrichtung muss geprüft werden.", Get<Label>(form, "status").Text);
-            Assert.True(Button(form, "once").Enabled);
-            Assert.True(Button(form, "permanent").Enabled);
+            AssertAccessOpen(form, true);
             Assert.False(Get<bool>(form, "installing"));
         }
     }
