@@ -122,7 +122,8 @@ internal sealed class SupportLauncher : Form
         header.Controls.Add(divider);
         PictureBox logo = new PictureBox { Location = new Point(29, 23), Size = new Size(195, 54), SizeMode = PictureBoxSizeMode.Zoom };
         using (MemoryStream stream = new MemoryStream(Resource("LORRORIX.Logo")))
-            logo.Image = new Bitmap(Image.FromStream(stream));
+        using (Image image = Image.FromStream(stream))
+            logo.Image = new Bitmap(image);
         header.Controls.Add(logo);
         header.Controls.Add(new Label { Text = "REMOTE SUPPORT", ForeColor = Color.FromArgb(198, 208, 222), Font = new Font("Segoe UI", 8, FontStyle.Regular), Location = new Point(31, 82), Size = new Size(230, 20) });
 
@@ -177,6 +178,8 @@ internal sealed class SupportLauncher : Form
                 "Einmalige Unterstützung erlauben", MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2);
             if (confirmed != DialogResult.OK) return;
 
+            // A session that ended by itself is released before the next one takes its place.
+            temporary?.Dispose(); temporary = null;
             temporary = new Process
             {
                 StartInfo = new ProcessStartInfo(Agent(), "connect") { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = work },
@@ -272,6 +275,9 @@ internal sealed class SupportLauncher : Form
                 // Refresh reads the current status from the service manager instead of the value
                 // cached when the controller was built.
                 controller.Refresh();
+                // A service that is still starting gets up to 30 seconds to report Running.
+                if (controller.Status == ServiceControllerStatus.StartPending)
+                    await Task.Run(delegate { try { controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30)); } catch (System.ServiceProcess.TimeoutException) { } });
                 if (controller.Status != ServiceControllerStatus.Running)
                     throw new InvalidOperationException("Der LORRORIX-Dienst wurde installiert, läuft aber noch nicht. Bitte LORRORIX kontaktieren.");
             }
