@@ -138,10 +138,10 @@ internal sealed class SupportLauncher : Form
         Controls.Add(legal);
         legal.LinkClicked += delegate
         {
-            using (Form f = new Form { Text = "Open-Source-Hinweise", Size = new Size(760, 580), StartPosition = FormStartPosition.CenterParent })
+            using (Form notices = new Form { Text = "Open-Source-Hinweise", Size = new Size(760, 580), StartPosition = FormStartPosition.CenterParent })
             {
-                f.Controls.Add(new TextBox { Text = Encoding.UTF8.GetString(Resource("LORRORIX.NativeLicense")), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Font = new Font("Consolas", 9) });
-                f.ShowDialog(this);
+                notices.Controls.Add(new TextBox { Text = Encoding.UTF8.GetString(Resource("LORRORIX.NativeLicense")), Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill, Font = new Font("Consolas", 9) });
+                notices.ShowDialog(this);
             }
         };
 
