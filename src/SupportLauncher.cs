@@ -178,7 +178,8 @@ internal sealed class SupportLauncher : Form
                 "Einmalige Unterstützung erlauben", MessageBoxButtons.OKCancel, MessageBoxIcon.Information, MessageBoxDefaultButton.Button2);
             if (confirmed != DialogResult.OK) return;
 
-            // A session that ended by itself is released before the next one takes its place.
+            // A session that ended by itself is released and cleared before the next one takes its
+            // place, so a failed start leaves no disposed process behind.
             temporary?.Dispose(); temporary = null;
             temporary = new Process
             {
